@@ -1,0 +1,4 @@
+public enum EnumGamePrefs
+{
+    EACEnabled,
+}

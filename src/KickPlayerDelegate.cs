@@ -1,0 +1,1 @@
+public delegate void KickPlayerDelegate(ClientInfo _client, GameUtils.KickPlayerData _kickData);
