@@ -92,7 +92,7 @@ namespace EasyAntiCheat.Server.Hydra
     public class EasyAntiCheatServer<TClient> : INetProtect<TClient>, IDisposable
     {
         /// <summary>HandleClientUpdates calls a player has to answer the challenge.</summary>
-        public const int AnswerTimeout = 100;
+        private const int AnswerTimeout = 100;
 
         private class Session
         {

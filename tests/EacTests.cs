@@ -158,8 +158,8 @@ public class EacTests : IDisposable
         Assert.Contains("ERR [EAC] Log: line Error", Output);
         Assert.Contains("WRN [EAC] Log: line Warning", Output);
         Assert.Contains("INF [EAC] Log: line Info", Output);
-        Assert.Contains("INF [EAC] Stopping EAC server", Output);
-        Assert.Contains("INF [EAC] Stopping EAC scout service", Output);
+        Assert.Contains("INF [EAC] Log: Server stopped", Output);
+        Assert.Contains("INF [EAC] Log: Report service stopped", Output);
     }
 
     [Fact]
