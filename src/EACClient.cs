@@ -75,10 +75,9 @@ public class EACClient : SingletonMonoBehaviour<EACClient>
 
     private void OnLaunchCompleted(object _sender, LoadCompletedEventArgs _eventArgs)
     {
-        LoadResult status = _eventArgs.Status;
         // Only a successful load sets eacClientInitOk and netProtect. After a failure,
         // ProtectStream and UnprotectStream keep returning false.
-        if (status == LoadResult.Success)
+        if (_eventArgs.Status == LoadResult.Success)
         {
             eacClientInitOk = true;
             netProtect = Runtime.NetProtect;
