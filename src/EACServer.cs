@@ -193,9 +193,9 @@ public class EACServer : SingletonMonoBehaviour<EACServer>
         {
             // The cast does no range check. A reason outside the category values is still sent on
             // as it is.
-            PlayerReportCategory _reportCategory = (PlayerReportCategory) _reason;
-            Log.Out($"[EAC] Reporting user: {_reportedPlayerGuid} - reason: {_reportCategory.ToStringCached()} - message: {_message} - report from: {_reportingPlayer}");
-            eacScout.SendPlayerReport(_reportedPlayerGuid, _reportingPlayer.playerId, _reportCategory, _message);
+            PlayerReportCategory reportCategory = (PlayerReportCategory) _reason;
+            Log.Out($"[EAC] Reporting user: {_reportedPlayerGuid} - reason: {reportCategory.ToStringCached()} - message: {_message} - report from: {_reportingPlayer}");
+            eacScout.SendPlayerReport(_reportedPlayerGuid, _reportingPlayer.playerId, reportCategory, _message);
         }
     }
 
