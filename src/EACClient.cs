@@ -218,7 +218,7 @@ public class EACClient : SingletonMonoBehaviour<EACClient>
             // own NetPackageEAC.
             for (byte[] data; PopMessages(out data, out int length); )
             {
-                SingletonMonoBehaviour<ConnectionManager>.Instance.SendToServer(NetPackageManager.GetPackage<NetPackageEAC>().
+                ConnectionManager.Instance.SendToServer(NetPackageManager.GetPackage<NetPackageEAC>().
                     Setup(length, data), _onlyClientsAttachedToAnEntity: false);
             }
         }

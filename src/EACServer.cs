@@ -207,7 +207,7 @@ public class EACServer : SingletonMonoBehaviour<EACServer>
             // same frame.
             server.HandleClientUpdates();
 
-            var clients = SingletonMonoBehaviour<ConnectionManager>.Instance.Clients.List;
+            var clients = ConnectionManager.Instance.Clients.List;
             for (int i = 0; i < clients.Count; i++)
             {
                 var cInfo = clients[i];
